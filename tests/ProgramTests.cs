@@ -93,10 +93,11 @@ namespace AppendVersionToJarCommentField.Tests
         public void RefusesBadInput(string message, params string[] args)
         {
             WriteSource("    private static final String VERSION = \"1.2.3\";");
-            byte[] before = File.ReadAllBytes(WriteJar("0.9"));
+            string jar = WriteJar("0.9");
+            byte[] before = File.ReadAllBytes(jar);
             string error = Run(args);
             Assert.Contains(message + "\r\nPress any key...", error);
-            Assert.Equal(before, File.ReadAllBytes(Path.Combine(dir, "plugin.jar")));
+            Assert.Equal(before, File.ReadAllBytes(jar));
         }
     }
 }
