@@ -37,7 +37,7 @@ namespace AppendVersionToJarCommentField
 
             string pluginVersion = "";
 
-            using (var fs = new FileStream(plugin, FileMode.Open, FileAccess.ReadWrite))
+            using (var fs = new FileStream(plugin, FileMode.Open, FileAccess.Read))
             {
                 using (var sr = new StreamReader(fs))
                 {
