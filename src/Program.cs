@@ -60,7 +60,6 @@ namespace AppendVersionToJarCommentField
 
             using (var fs = new FileStream(jar, FileMode.Open, FileAccess.ReadWrite))
             {
-                using (var br = new BinaryReader(fs))
                 using (var bw = new BinaryWriter(fs))
                 {
                     // The end-of-central-directory record is at least 22 bytes, so the search
